@@ -65,7 +65,8 @@ static class RealOverrideLauncher
             // The pipeline runs on Main's own STA thread, so WPF windows the script creates get
             // the apartment they require.
             runspace.ThreadOptions = System.Management.Automation.Runspaces.PSThreadOptions.UseCurrentThread;
-            runspace.ApartmentState = System.Threading.ApartmentState.STA;
+            // PowerShellStandard.Library's Runspace lacks ApartmentState; Windows PowerShell's has it.
+            runspace.GetType().GetProperty("ApartmentState").SetValue(runspace, System.Threading.ApartmentState.STA, null);
             runspace.Open();
             using (System.Management.Automation.PowerShell ps = System.Management.Automation.PowerShell.Create())
             {
