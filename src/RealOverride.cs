@@ -519,7 +519,7 @@ public class UETunerFrameStats
                 try
                 {
                     string error = p.StandardError.ReadToEnd();
-                    if (!string.IsNullOrEmpty(error))
+                    if (!string.IsNullOrEmpty(error) && p == proc)
                     {
                         LastError = error.Trim();
                     }
@@ -564,20 +564,23 @@ public class UETunerFrameStats
             StreamReader output = p.StandardOutput;
             // The first line is the CSV header that decides which column holds frame times.
             string header = output.ReadLine();
+            // A reader of a process that Stop or a later Start replaced leaves the shared state
+            // to the current session.
             if (header == null)
             {
-                running = false;
+                if (p == proc) running = false;
                 return;
             }
             int col = FindColumn(header);
             if (col < 0)
             {
+                if (p != proc) return;
                 LastError = "No frame-time column in PresentMon output: " + header;
                 running = false;
                 return;
             }
             string line;
-            while (running && (line = output.ReadLine()) != null)
+            while (running && p == proc && (line = output.ReadLine()) != null)
             {
                 double ms;
                 // Unparsable lines and frame times outside (0, 5000] ms are skipped.
@@ -603,8 +606,9 @@ public class UETunerFrameStats
         }
         catch (Exception ex)
         {
-            LastError = ex.Message;
+            if (p == proc) LastError = ex.Message;
         }
+        if (p != proc) return;
         try
         {
             if (p.HasExited)

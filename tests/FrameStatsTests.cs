@@ -47,6 +47,34 @@ public class FrameStatsTests
     }
 
     [Fact]
+    public void ARestartKeepsTheNewSessionRunning()
+    {
+        // A frame source whose background child keeps its output open for a second after it is
+        // killed, so the replaced session's readers reach the end after the new Start. Only its
+        // first run writes an error.
+        string source = Path.GetTempFileName();
+        File.WriteAllText(source, "#!/bin/sh\n[ -e \"$0.ran\" ] || { touch \"$0.ran\"; echo first run >&2; }\necho MsBetweenPresents\nsleep 1 &\nwhile :; do echo 16.7; sleep 0.05; done\n");
+        Process.Start("/bin/chmod", "+x " + source).WaitForExit();
+        UETunerFrameStats stats = new UETunerFrameStats();
+        try
+        {
+            Assert.True(stats.Start(source, "Game.exe"), stats.LastError);
+            Assert.True(Wait.For(() => stats.SecondsSinceLastFrame < 1), stats.LastError);
+            Assert.True(stats.Start(source, "Game.exe"), stats.LastError);
+            Thread.Sleep(1500);
+            Assert.True(stats.IsRunning);
+            Assert.True(stats.SecondsSinceLastFrame < 1);
+            Assert.Equal("", stats.LastError);
+        }
+        finally
+        {
+            stats.Stop();
+            File.Delete(source);
+            File.Delete(source + ".ran");
+        }
+    }
+
+    [Fact]
     public void ReportsAMissingProgramAndOutputWithoutFrameTimes()
     {
         UETunerFrameStats missing = new UETunerFrameStats();
