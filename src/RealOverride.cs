@@ -820,6 +820,16 @@ public class UETunerEngineScan
 
     public void Start(string path, long maxBytes, int maxMs)
     {
+        // An earlier scan is cancelled and waited for, at most one chunk's read, so its thread
+        // cannot write into this one; then this scan starts with clear flags.
+        Cancel();
+        if (worker != null)
+        {
+            worker.Join();
+        }
+        cancel = false;
+        done = false;
+        result = null;
         worker = new Thread(() =>
         {
             try

@@ -73,9 +73,19 @@ public class EngineScanTests
     public void StartScansAFileInTheBackground()
     {
         string path = Binary(4096, 100, Encoding.ASCII.GetBytes("+Release-5.3.2"));
+        string other = Binary(4096, 100, Encoding.ASCII.GetBytes("+Release-4.27.2"));
         try
         {
             UETunerEngineScan scan = new UETunerEngineScan();
+            scan.Start(path, 512L * 1024 * 1024, 30000);
+            Assert.True(Wait.For(() => scan.Done));
+            Assert.Equal("5.3", scan.Result);
+
+            // The same instance scans again after a finished scan, and after Cancel.
+            scan.Start(other, 512L * 1024 * 1024, 30000);
+            Assert.True(Wait.For(() => scan.Done));
+            Assert.Equal("4.27", scan.Result);
+            scan.Cancel();
             scan.Start(path, 512L * 1024 * 1024, 30000);
             Assert.True(Wait.For(() => scan.Done));
             Assert.Equal("5.3", scan.Result);
@@ -83,6 +93,7 @@ public class EngineScanTests
         finally
         {
             File.Delete(path);
+            File.Delete(other);
         }
     }
 }
